@@ -57,6 +57,18 @@ namespace ModbusLib
 			RTU			= 1,
 			TCPIP		= 2
 		};
+
+		// Connection errors of ModbusTCPIP, all negative (-1 to -9 are counted as bad sends)
+		public enum COM_EXCEPTION
+		{
+			EXCEPTION_ARGUMENT_NULL			= -10,
+			EXCEPTION_ARGUMENT_OUT_RANGE	= -11,
+			EXCEPTION_SOCKET				= -12,
+			EXCEPTION_OBJECT_DISPOSED		= -13,
+			EXCEPTION_NOT_SUPPORTED			= -14,
+			EXCEPTION_INVALID_OPERATION		= -15,
+			EXCEPTION_MODBUS				= -18
+		};
 	
 		/// <summary>
 		/// Set by subclasses; CreateModbus does not assign it.

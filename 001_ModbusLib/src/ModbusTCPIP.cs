@@ -494,7 +494,7 @@ namespace ModbusLib
                           int nKey = Modbus.GetKeyForRecVal(arTxBufferTCPIP[INDEX_DEVICE_ADDRESS + 0], Modbus.m_nOffsetAddress + nAddrReceived + nLFrame / 2);
                           mapRecVal.Add(nKey, nValReceived);
                         }
-                        modbusEventHandler.ComDataRxEvent(mapRecVal, nFunctionTx, -1, -1);
+                        modbusEventHandler.ComDataRxEvent(mapRecVal, (short)nFunctionTx, -1, -1);
                       }
                       break;
                     case 6: // modbus command correct
@@ -644,7 +644,7 @@ namespace ModbusLib
                       ushort nVal = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 4] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 5]);
                       mapWrite.Add(Modbus.m_nOffsetAddress + nAddr, nVal);
 
-                      modbusEventHandler.ComDataRxEvent(mapWrite, nFunctionRx, nSlaveAddress, nTransactionR);
+                      modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR);
 
                     }
                     break;
@@ -736,7 +736,7 @@ namespace ModbusLib
                         mapWrite.Add(nKey, nVal);
                       }
 
-                      modbusEventHandler.ComDataRxEvent(mapWrite, nFunctionRx, nSlaveAddress, nTransactionR); 
+                      modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR); 
                       break;
                     }
                   default:

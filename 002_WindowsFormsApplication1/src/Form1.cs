@@ -88,7 +88,7 @@ namespace WindowsFormsApplication1
 		public Form1()
 		{
 			InitializeComponent();
-			SetupComCtrl(Modbus.ModbusType.Binary);
+			SetupComCtrl(Modbus.ModbusType.TCPIP);
 		}
 
 		public void SetupComCtrl(Modbus.ModbusType modbusType)

@@ -814,7 +814,7 @@ namespace ModbusLib
       {
         udpClient = new UdpClient();
         udpClient.Client.ReceiveTimeout = 500; // wait for 500 ms
-        udpClient.Send(arByteSendBuffer, arByteSendBuffer.Length, "255.255.255.255", nPort);
+        udpClient.Send(arByteSendBuffer, arByteSendBuffer.Length, Environment.GetEnvironmentVariable("MODBUS_DISCOVER_ADDRESS") ?? "255.255.255.255", nPort);
         IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
         while(true)
           alData.Add(udpClient.Receive(ref ep));

@@ -89,6 +89,7 @@ namespace WindowsFormsApplication1
 		{
 			InitializeComponent();
 			SetupComCtrl(Modbus.ModbusType.TCPIP);
+			Shown += delegate { checkBox1.BringToFront(); };
 		}
 
 		public void SetupComCtrl(Modbus.ModbusType modbusType)

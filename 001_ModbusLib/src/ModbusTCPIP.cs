@@ -393,8 +393,8 @@ namespace ModbusLib
             nBuffLength = (short)(INDEX_DEVICE_ADDRESS + 2); //wait for modbus header
             try
             {
-              newsocket = socket.Accept();
-              nAnswerQ = 1;
+              newsocket = socket.Accept(); //blocks until a master connects, so EndCom on a slave returns only after one more connection
+              nAnswerQ = 0; //the bytes received are counted from here
             }
             catch (SocketException se)
             {
@@ -455,7 +455,7 @@ namespace ModbusLib
           //we have received a response to our request
           if (nAnswerQ >= 6) //6 is the minimum reception for ModbusTCPIP : 2 (transaction number) + 2 (protocol) +2 (length)
           {
-            short nTransactionR = (short)(ptabByteReceivedFromSerialPort[0]*256 + ptabByteReceivedFromSerialPort[1]); //Most Significant Bit of transaction number
+            short nTransactionR = (short)(ptabByteReceivedFromSerialPort[1]*256 + ptabByteReceivedFromSerialPort[0]); //transaction number as the echo writes it back (low octet first)
             if (arSlaveAddress==null && (ptabByteReceivedFromSerialPort[0] != (byte)arTxBufferTCPIP[0] || ptabByteReceivedFromSerialPort[1] != (byte)arTxBufferTCPIP[1])) //verify that transaction number is the same for Tx and Rx
             {
               sLogEvent = "Modbus communication error: transaction number mismatch";
@@ -645,6 +645,7 @@ namespace ModbusLib
                       mapWrite.Add(Modbus.m_nOffsetAddress + nAddr, nVal);
 
                       modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR);
+                      ptabEchoForEcho = EchoWriteReg((ushort)nSlaveAddress, (ushort)nFunctionRx, nTransactionR);
 
                     }
                     break;
@@ -653,7 +654,7 @@ namespace ModbusLib
                       try
                       {
                         nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, nAnswerQ,
-                            (short)(ptabByteReceivedFromSerialPort.Length - nAnswerQ), SocketFlags.None);
+                            5, SocketFlags.None); //start, quantity and byte count
                       }
                       catch (ArgumentNullException ae)
                       {
@@ -737,6 +738,7 @@ namespace ModbusLib
                       }
 
                       modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR); 
+                      ptabEchoForEcho = EchoWriteReg((ushort)nSlaveAddress, (ushort)nFunctionRx, nTransactionR);
                       break;
                     }
                   default:

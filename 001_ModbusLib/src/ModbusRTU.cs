@@ -725,6 +725,7 @@ namespace ModbusLib
                                         // keep value to added to registerSift
                                         mapRegVal.Add(m_nOffsetAddress + nConvertedStartReg, nRegVal);
                                         modbusEventHandler.ComDataRxEvent(mapRegVal, 6, nAddressSlave, -1);
+                                        arForMasterForRespond = EchoWriteReg((UInt16)nAddressSlave, 6, -1);
                                     }
                                 }
                                 break;
@@ -772,6 +773,7 @@ namespace ModbusLib
                                             }
 
                                             modbusEventHandler.ComDataRxEvent(mapRegValReceive, 16, nAddressSlave, -1);
+                                            arForMasterForRespond = EchoWriteReg((UInt16)nAddressSlave, 16, -1);
                                         }
                                     }
                                 }

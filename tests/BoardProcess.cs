@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using ModbusLib;
 
 namespace Tests
 {
@@ -42,6 +43,22 @@ namespace Tests
 		{
 			m_process.Kill();
 			m_process.WaitForExit();
+		}
+	}
+
+	// Keeps the ComExceptionEvents that a Modbus instance raises, from its TxRx thread
+	public sealed class ComErrors
+	{
+		private readonly List<ComExceptionEventArgs> m_listErrors = new List<ComExceptionEventArgs>();
+
+		public ComErrors(Modbus modbus)
+		{
+			modbus.m_modbusEventHandler.RaiseComExceptionEvent += (sender, e) => { lock (m_listErrors) m_listErrors.Add(e); };
+		}
+
+		public ComExceptionEventArgs First(short nCode)
+		{
+			lock (m_listErrors) return m_listErrors.FirstOrDefault(e => e.ErrorCode == nCode);
 		}
 	}
 

@@ -12,14 +12,14 @@ namespace Tests
 	public abstract class RtuLine : IDisposable
 	{
 		protected readonly Modbus m_modbus = Modbus.CreateModbus(Modbus.ModbusType.RTU);
-		protected readonly List<ComExceptionEventArgs> m_listErrors = new List<ComExceptionEventArgs>();
+		protected readonly ComErrors m_errors;
 		private readonly SerialPort m_farEnd = new SerialPort(Environment.GetEnvironmentVariable("MODBUS_RTU_FAR_END"), 9600);
 
 		protected RtuLine(ushort[] arSlaveAddress)
 		{
 			m_farEnd.ReadTimeout = 3000;
 			m_farEnd.Open();
-			m_modbus.m_modbusEventHandler.RaiseComExceptionEvent += (sender, e) => { lock (m_listErrors) m_listErrors.Add(e); };
+			m_errors = new ComErrors(m_modbus);
 			m_modbus.Initialize(Environment.GetEnvironmentVariable("MODBUS_RTU_PORT"), 9600, "none", arSlaveAddress);
 		}
 
@@ -52,11 +52,6 @@ namespace Tests
 			for (int nRead = 0; nRead < nCount; )
 				nRead += m_farEnd.Read(arBuffer, nRead, nCount - nRead);
 			return arBuffer;
-		}
-
-		protected bool HasError(short nCode)
-		{
-			lock (m_listErrors) return m_listErrors.Any(e => e.ErrorCode == nCode);
 		}
 	}
 
@@ -106,11 +101,11 @@ namespace Tests
 			byte[] arAnswer = Frame(1, 3, 2, 0, 5);
 			arAnswer[5] ^= 0xFF;
 			Send(arAnswer);
-			Wait.Until(() => HasError(-3), 5);
+			Wait.Until(() => m_errors.First(-3) != null, 5);
 			Assert.False(m_modbus.GetRegisterValueReceived(1, 40006, ref nValue));
 
 			m_modbus.Initialize("/nonexistent/tty", 9600, "none", null);
-			Wait.Until(() => HasError(-13), 5);
+			Wait.Until(() => m_errors.First(-13) != null, 5);
 		}
 	}
 

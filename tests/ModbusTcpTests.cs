@@ -12,12 +12,12 @@ namespace Tests
 	public class ModbusTcpMasterTests : IDisposable
 	{
 		private readonly Modbus m_modbus = Modbus.CreateModbus(Modbus.ModbusType.TCPIP);
-		private readonly List<ComExceptionEventArgs> m_listErrors = new List<ComExceptionEventArgs>();
+		private readonly ComErrors m_errors;
 		private BoardProcess m_board;
 
 		public ModbusTcpMasterTests()
 		{
-			m_modbus.m_modbusEventHandler.RaiseComExceptionEvent += (sender, e) => { lock (m_listErrors) m_listErrors.Add(e); };
+			m_errors = new ComErrors(m_modbus);
 		}
 
 		public void Dispose()
@@ -26,11 +26,6 @@ namespace Tests
 			m_modbus.SetOffsetAddress(40001);
 			if (m_board != null)
 				m_board.Dispose();
-		}
-
-		private bool HasError(short nCode)
-		{
-			lock (m_listErrors) return m_listErrors.Any(e => e.ErrorCode == nCode);
 		}
 
 		[Fact]
@@ -70,12 +65,11 @@ namespace Tests
 			m_board = new BoardProcess();
 			m_modbus.Initialize("127.0.0.1", 502, true, null);
 			m_modbus.ReadReg(1, 41500, 0, 4);		// the board knows functions 3 and 6 only
-			Wait.Until(() => HasError(-4), 10);
-			lock (m_listErrors)
-				Assert.Equal("Modbus communication error: ILLEGAL FUNCTION", m_listErrors.First(e => e.ErrorCode == -4).Message);
+			Wait.Until(() => m_errors.First(-4) != null, 10);
+			Assert.Equal("Modbus communication error: ILLEGAL FUNCTION", m_errors.First(-4).Message);
 
 			m_modbus.Initialize("127.0.0.1", FreePort(), true, null);
-			Wait.Until(() => HasError((short)Modbus.COM_EXCEPTION.EXCEPTION_SOCKET), 10);
+			Wait.Until(() => m_errors.First((short)Modbus.COM_EXCEPTION.EXCEPTION_SOCKET) != null, 10);
 		}
 
 		internal static int FreePort()

@@ -101,6 +101,12 @@ namespace Tests
 			m_board = new BoardProcess();
 			DiscoverAndRead();
 
+			// A field that is not a number: nothing is written
+			Get<TextBox>("textBoxIP2").Text = "";
+			Call("button1_Click");
+			Assert.False(Get<ToolStripProgressBar>("toolStripProgressBar1").Visible);
+			Get<TextBox>("textBoxIP2").Text = "0";
+
 			// Static: all 13 registers, then 40250 once every write is done
 			Get<TextBox>("textBoxMask2").Text = "255";
 			Get<TextBox>("textBoxGW4").Text = "254";

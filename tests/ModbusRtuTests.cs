@@ -93,7 +93,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void BadCrcAndUnopenablePortRaiseErrors()
+		public void BadCrcUnansweredReadAndUnopenablePortRaiseErrors()
 		{
 			short nValue = 0;
 			m_modbus.ReadReg(1, 40006, 1, 3);
@@ -103,6 +103,11 @@ namespace Tests
 			Send(arAnswer);
 			Wait.Until(() => m_errors.First(-3) != null, 5);
 			Assert.False(m_modbus.GetRegisterValueReceived(1, 40006, ref nValue));
+
+			// No answer within the second
+			m_modbus.ReadReg(1, 40006, 1, 3);
+			Receive(8);
+			Wait.Until(() => m_errors.First(-2) != null, 5);
 
 			m_modbus.Initialize("/nonexistent/tty", 9600, "none", null);
 			Wait.Until(() => m_errors.First(-13) != null, 5);
@@ -118,8 +123,9 @@ namespace Tests
 		[Fact]
 		public void ReadIsAnsweredOnlyForAGoodRequestToThisDevice()
 		{
-			m_modbus.SetRegSlaveValue(1, 5, 0x1234, 3);
-			m_modbus.SetRegSlaveValue(1, 5, 99, 4);
+			// Register 40006 is address 5
+			m_modbus.SetRegSlaveValue(1, 40006, 0x1234, 3);
+			m_modbus.SetRegSlaveValue(1, 40006, 99, 4);
 
 			byte[] arBadCrc = Frame(1, 3, 0, 5, 0, 1);
 			arBadCrc[7] ^= 0xFF;
@@ -140,13 +146,13 @@ namespace Tests
 			short nValue = 0;
 
 			Send(Frame(1, 6, 0, 9, 1, 2));
-			Assert.Equal(Frame(1, 6).Concat(new byte[4]), Receive(8));
+			Assert.Equal(Frame(1, 6, 0, 9, 1, 2), Receive(8));
 			Assert.True(m_modbus.GetRegisterValueReceived(1, 40010, ref nValue));
 			Assert.Equal(0x0102, nValue);
 			Assert.Equal(40010, listWrites[0].Register);
 
 			Send(Frame(1, 0x10, 0, 20, 0, 2, 4, 0, 5, 0, 6));
-			Assert.Equal(Frame(1, 0x10).Concat(new byte[4]), Receive(8));
+			Assert.Equal(Frame(1, 0x10, 0, 20, 0, 2), Receive(8));
 			Assert.True(m_modbus.GetRegisterValueReceived(1, 40021, ref nValue));
 			Assert.Equal(5, nValue);
 			Assert.True(m_modbus.GetRegisterValueReceived(1, 40022, ref nValue));

@@ -60,13 +60,22 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ExceptionReplyAndRefusedConnectionRaiseErrors()
+		public void ExceptionReplyUnansweredReadAndRefusedConnectionRaiseErrors()
 		{
 			m_board = new BoardProcess();
 			m_modbus.Initialize("127.0.0.1", 502, true, null);
 			m_modbus.ReadReg(1, 41500, 0, 4);		// the board knows functions 3 and 6 only
 			Wait.Until(() => m_errors.First(-4) != null, 10);
 			Assert.Equal("Modbus communication error: ILLEGAL FUNCTION", m_errors.First(-4).Message);
+
+			// A server that takes the request and closes without an answer
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			new Thread(() => { using (Socket socket = listener.AcceptSocket()) socket.Receive(new byte[12]); }).Start();
+			m_modbus.Initialize("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, true, null);
+			m_modbus.ReadReg(1, 41500, 1, 3);
+			Wait.Until(() => m_errors.First(-2) != null, 10);
+			listener.Stop();
 
 			m_modbus.Initialize("127.0.0.1", FreePort(), true, null);
 			Wait.Until(() => m_errors.First((short)Modbus.COM_EXCEPTION.EXCEPTION_SOCKET) != null, 10);
@@ -82,7 +91,7 @@ namespace Tests
 		}
 	}
 
-	// The test's own socket is the master; the slave accepts one connection per request
+	// The test's own socket is the master; the slave serves one connection at a time
 	public class ModbusTcpSlaveTests : IDisposable
 	{
 		private readonly Modbus m_modbus = Modbus.CreateModbus(Modbus.ModbusType.TCPIP);
@@ -90,7 +99,7 @@ namespace Tests
 
 		public ModbusTcpSlaveTests()
 		{
-			m_modbus.Initialize("127.0.0.1", m_nPort, true, new ushort[] { 1 });
+			m_modbus.Initialize("127.0.0.1", m_nPort, true, new ushort[] { 1, 2 });
 			Wait.Until(Knock, 5);
 		}
 
@@ -120,30 +129,38 @@ namespace Tests
 			}
 		}
 
-		private byte[] Request(params byte[] arRequest)
+		private Socket Connect()
 		{
-			using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
-			{
-				socket.ReceiveTimeout = 5000;
-				socket.Connect(IPAddress.Loopback, m_nPort);
-				socket.Send(arRequest);
-				byte[] arReply = new byte[260];
-				int nLength = socket.Receive(arReply);
-				return arReply.Take(nLength).ToArray();
-			}
+			Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.ReceiveTimeout = 5000;
+			socket.Connect(IPAddress.Loopback, m_nPort);
+			return socket;
+		}
+
+		private static byte[] Request(Socket socket, params byte[] arRequest)
+		{
+			socket.Send(arRequest);
+			byte[] arReply = new byte[260];
+			int nLength = socket.Receive(arReply);
+			return arReply.Take(nLength).ToArray();
 		}
 
 		[Fact]
 		public void ReadAnswersTheSlaveValuesWithTheRequestTransaction()
 		{
-			m_modbus.SetRegSlaveValue(1, 5, 0x1234, 3);
-			m_modbus.SetRegSlaveValue(1, 6, 7, 3);
-			m_modbus.SetRegSlaveValue(1, 5, 99, 4);
+			// Register 40006 is address 5
+			m_modbus.SetRegSlaveValue(1, 40006, 0x1234, 3);
+			m_modbus.SetRegSlaveValue(1, 40007, 7, 3);
+			m_modbus.SetRegSlaveValue(1, 40006, 99, 4);
 
-			Assert.Equal(new byte[] { 1, 0, 0, 0, 0, 7, 1, 3, 4, 0x12, 0x34, 0, 7 },
-				Request(1, 0, 0, 0, 0, 6, 1, 3, 0, 5, 0, 2));
-			Assert.Equal(new byte[] { 0, 9, 0, 0, 0, 5, 1, 4, 2, 0, 99 },
-				Request(0, 9, 0, 0, 0, 6, 1, 4, 0, 5, 0, 1));
+			// Both requests on one connection
+			using (Socket socket = Connect())
+			{
+				Assert.Equal(new byte[] { 1, 0, 0, 0, 0, 7, 1, 3, 4, 0x12, 0x34, 0, 7 },
+					Request(socket, 1, 0, 0, 0, 0, 6, 1, 3, 0, 5, 0, 2));
+				Assert.Equal(new byte[] { 0, 9, 0, 0, 0, 5, 1, 4, 2, 0, 99 },
+					Request(socket, 0, 9, 0, 0, 0, 6, 1, 4, 0, 5, 0, 1));
+			}
 		}
 
 		[Fact]
@@ -153,17 +170,23 @@ namespace Tests
 			m_modbus.m_modbusEventHandler.RaiseComWriteFromMasterEvent += (sender, e) => listWrites.Add(e);
 			short nValue = 0;
 
-			// Function 6, address 9: the key carries the offset, so it is register 40010
-			Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 2, 1, 6 },
-				Request(2, 0, 0, 0, 0, 6, 1, 6, 0, 9, 1, 2));
-			Assert.True(m_modbus.GetRegisterValueReceived(1, 40010, ref nValue));
-			Assert.Equal(0x0102, nValue);
-			Assert.Equal(40010, listWrites[0].Register);
-			Assert.Equal(0x0102, listWrites[0].Value);
+			using (Socket socket = Connect())
+			{
+				// Function 6 to slave 2, address 9: the key carries the offset, so it is register 40010,
+				// and a read of it answers the value written
+				Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 6, 2, 6, 0, 9, 1, 2 },
+					Request(socket, 2, 0, 0, 0, 0, 6, 2, 6, 0, 9, 1, 2));
+				Assert.True(m_modbus.GetRegisterValueReceived(2, 40010, ref nValue));
+				Assert.Equal(0x0102, nValue);
+				Assert.Equal(40010, listWrites[0].Register);
+				Assert.Equal(0x0102, listWrites[0].Value);
+				Assert.Equal(new byte[] { 4, 0, 0, 0, 0, 5, 2, 3, 2, 1, 2 },
+					Request(socket, 4, 0, 0, 0, 0, 6, 2, 3, 0, 9, 0, 1));
 
-			// Function 16, two registers from address 20, sent in one piece
-			Assert.Equal(new byte[] { 3, 0, 0, 0, 0, 2, 1, 0x10 },
-				Request(3, 0, 0, 0, 0, 11, 1, 0x10, 0, 20, 0, 2, 4, 0, 5, 0, 6));
+				// Function 16, two registers from address 20, sent in one piece
+				Assert.Equal(new byte[] { 3, 0, 0, 0, 0, 6, 1, 0x10, 0, 20, 0, 2 },
+					Request(socket, 3, 0, 0, 0, 0, 11, 1, 0x10, 0, 20, 0, 2, 4, 0, 5, 0, 6));
+			}
 			Assert.True(m_modbus.GetRegisterValueReceived(1, 40021, ref nValue));
 			Assert.Equal(5, nValue);
 			Assert.True(m_modbus.GetRegisterValueReceived(1, 40022, ref nValue));

@@ -255,8 +255,8 @@ namespace ModbusLib
 		}
 
 
-		// Echo Write Data to client Request
-        public virtual byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction)
+		// Echo Write Data to client Request: the register and the value (0x06) or quantity (0x10) written
+        public virtual byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction, ushort nReg = 0, ushort nValue = 0)
 		{
 			// return null
 			return null;
@@ -465,8 +465,8 @@ namespace ModbusLib
 			Thread threadControl	= null;
 			if(bReadOrWrite == false)		// Read Reg
 			{
-				// Enqueueing on a new thread keeps the caller from blocking on m_lock, but the
-				// order of two quick calls in the queue is then not guaranteed.
+				// Enqueued on a new thread, which the caller waits for below so that two quick
+				// calls keep their order in the queue.
 				threadControl		= new Thread(new ParameterizedThreadStart(Modbus.EnqueueReadDataToSend));
 			}
 			else
@@ -482,6 +482,7 @@ namespace ModbusLib
 
 			// Create thread to Put - Get Data to/from Queue
 			threadControl.Start(infoForThreadTx);
+			threadControl.Join();
 
 		}
 

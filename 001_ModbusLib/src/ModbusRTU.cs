@@ -185,12 +185,16 @@ namespace ModbusLib
             return arReponse;
         }
 
-        public override byte[] EchoWriteReg(UInt16 nAddress, UInt16 nTypeWriteFunction, Int16 nTransaction)
+        public override byte[] EchoWriteReg(UInt16 nAddress, UInt16 nTypeWriteFunction, Int16 nTransaction, UInt16 nReg = 0, UInt16 nValue = 0)
         {
             byte[] arReponse = new byte[8];
             Int16 nR = (Int16)0;
             arReponse[nR++] = (byte)nAddress;
             arReponse[nR++] = (byte)nTypeWriteFunction;
+            arReponse[nR++] = HighByte(nReg);
+            arReponse[nR++] = LowByte(nReg);
+            arReponse[nR++] = HighByte(nValue);
+            arReponse[nR++] = LowByte(nValue);
 
             // computing CRC
             UInt16 wCRC_verif = 0xFFFF;
@@ -306,7 +310,7 @@ namespace ModbusLib
             }
             catch (TimeoutException e)
             {
-                if (nRead < 0)
+                if (nStart < nQBytesToWait)
                 {
                     sErrorMsg = "reception timeout " + e.Message;
                 }
@@ -537,7 +541,7 @@ namespace ModbusLib
                 byte[] bufferRx = new byte[nQBytesToWait];
                 nError = ReadSerialPort(serialPort, nQBytesToWait, bufferRx, 0, ref sErrorMsg);
 
-                if (nError >= 0)
+                if (nError >= 0 || (arSlaveAddress == null && bufferToSend != null)) // a master also reports a request that got no answer
                 {
                     //verif_error_response
                     if (nError >= 3 && arSlaveAddress == null)
@@ -686,7 +690,7 @@ namespace ModbusLib
                                             UInt16 nValAtReg = 0;
 
                                             // stored value by engine is the value we send in request
-                                            Int32 nKey = GetKeyForRecVal((UInt16)nAddressSlave, (UInt16)(nConvertedStartReg + i));
+                                            Int32 nKey = GetKeyForRecVal((UInt16)nAddressSlave, (UInt16)(m_nOffsetAddress + nConvertedStartReg + i));
                                             if (mapRegVal.ContainsKey(nKey))
                                             {
                                                 nValAtReg = (UInt16)mapRegVal[nKey];
@@ -723,9 +727,9 @@ namespace ModbusLib
                                     else
                                     {
                                         // keep value to added to registerSift
-                                        mapRegVal.Add(m_nOffsetAddress + nConvertedStartReg, nRegVal);
+                                        mapRegVal.Add(GetKeyForRecVal((UInt16)nAddressSlave, m_nOffsetAddress + nConvertedStartReg), nRegVal);
                                         modbusEventHandler.ComDataRxEvent(mapRegVal, 6, nAddressSlave, -1);
-                                        arForMasterForRespond = EchoWriteReg((UInt16)nAddressSlave, 6, -1);
+                                        arForMasterForRespond = EchoWriteReg((UInt16)nAddressSlave, 6, -1, (UInt16)nConvertedStartReg, nRegVal);
                                     }
                                 }
                                 break;
@@ -773,7 +777,7 @@ namespace ModbusLib
                                             }
 
                                             modbusEventHandler.ComDataRxEvent(mapRegValReceive, 16, nAddressSlave, -1);
-                                            arForMasterForRespond = EchoWriteReg((UInt16)nAddressSlave, 16, -1);
+                                            arForMasterForRespond = EchoWriteReg((UInt16)nAddressSlave, 16, -1, (UInt16)nConvertedStartReg, (UInt16)(bufferRx[4] * 256 + bufferRx[5]));
                                         }
                                     }
                                 }

@@ -146,8 +146,8 @@ namespace ModbusLib
       short nIndex = 0;
 
       //MBAP Header + PDU 
-      ptabEcho[nIndex++] = LowByte((ushort)nTransaction); //transaction number (low octet)
       ptabEcho[nIndex++] = HighByte((ushort)nTransaction); //transaction number (high octet)
+      ptabEcho[nIndex++] = LowByte((ushort)nTransaction); //transaction number (low octet)
       ptabEcho[nIndex++] = 0;// protocol identifyer (low octet)
       ptabEcho[nIndex++] = 0; //protocol identifyer (high octet)
       ptabEcho[nIndex++] = 0; //length (low octet)
@@ -164,21 +164,25 @@ namespace ModbusLib
       return ptabEcho; //return the table created
     }
 
-    //create echo to write (8 for slave address) + (8 for functor lod) + (16 for data) + (2 for (CRC)) = 34
-    public override byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction)
+    //create echo to write (8 for slave address) + (8 for functor lod) + (16 for register) + (16 for value or quantity)
+    public override byte[] EchoWriteReg(ushort nAddress, ushort nTypeWriteFunction, short nTransaction, ushort nReg = 0, ushort nValue = 0)
     {
-      byte[] ptabEcho = new byte[8]; //TCPIP byte for protocol + byte for the function number + CRC (low octet + high octet)
+      byte[] ptabEcho = new byte[12]; //MBAP header + byte for slave address + byte for the function number + register + value or quantity
       short nIndex = 0;
 
       //MBAP Header + PDU 
-      ptabEcho[nIndex++] = LowByte((ushort)nTransaction); //transaction number (low octet)
       ptabEcho[nIndex++] = HighByte((ushort)nTransaction); //transaction number (high octet)
+      ptabEcho[nIndex++] = LowByte((ushort)nTransaction); //transaction number (low octet)
       ptabEcho[nIndex++] = 0;// protocol identifyer (low octet
       ptabEcho[nIndex++] = 0; //protocol identifyer (high octet)
       ptabEcho[nIndex++] = 0; //length (low octet)
-      ptabEcho[nIndex++] = 2; //length (low octet)
+      ptabEcho[nIndex++] = 6; //length (low octet)
       ptabEcho[nIndex++] = (byte)nAddress; //slave address of the last command
       ptabEcho[nIndex++] = (byte)nTypeWriteFunction; //modbus function of the last command
+      ptabEcho[nIndex++] = HighByte(nReg); //register written (high octet)
+      ptabEcho[nIndex++] = LowByte(nReg); //register written (low octet)
+      ptabEcho[nIndex++] = HighByte(nValue); //value or quantity written (high octet)
+      ptabEcho[nIndex++] = LowByte(nValue); //value or quantity written (low octet)
 
       return ptabEcho; //return the table created
     }
@@ -282,7 +286,7 @@ namespace ModbusLib
           modbusEventHandler.ComLogEvent(DateTime.Now.ToLongTimeString() + " " + sLogEvent + "\n");
 
         //we only send or receive if device Modbus is connected or Modbus is bind
-        while (m_bThreadRun && ((socket.Connected && arSlaveAddress == null) || socket.IsBound))//loop throw all the message to send and alive as long as the thread has to run
+        while (m_bThreadRun && ((socket.Connected && arSlaveAddress == null) || (socket.IsBound && arSlaveAddress != null)))//loop throw all the message to send and alive as long as the thread has to run
         {
           //temporary internal variable
           byte[] arTxBufferTCPIP = null; //The io Tx temporary Buffer
@@ -391,6 +395,7 @@ namespace ModbusLib
           if(arSlaveAddress != null )
           {
             nBuffLength = (short)(INDEX_DEVICE_ADDRESS + 2); //wait for modbus header
+            if (newsocket == socket) //no master connected: wait for one, else read its next request
             try
             {
               newsocket = socket.Accept(); //blocks until a master connects, so EndCom on a slave returns only after one more connection
@@ -452,10 +457,17 @@ namespace ModbusLib
           {
             sLogEvent = "Command Receive error " + se.Message;
           }
+          if (arSlaveAddress != null && nAnswerQ <= 0 && newsocket != socket && newsocket.Poll(0, SelectMode.SelectRead) && newsocket.Available == 0) //the master has closed its connection
+          {
+            newsocket.Close();
+            newsocket = socket;
+          }
+          else if (arSlaveAddress == null && arTxBufferTCPIP != null && nAnswerQ < 6) //no answer to our request
+            modbusEventHandler.ComExceptionEvent(sLogEvent, -2);
           //we have received a response to our request
           if (nAnswerQ >= 6) //6 is the minimum reception for ModbusTCPIP : 2 (transaction number) + 2 (protocol) +2 (length)
           {
-            short nTransactionR = (short)(ptabByteReceivedFromSerialPort[1]*256 + ptabByteReceivedFromSerialPort[0]); //transaction number as the echo writes it back (low octet first)
+            short nTransactionR = (short)(ptabByteReceivedFromSerialPort[0]*256 + ptabByteReceivedFromSerialPort[1]); //Most Significant Bit of transaction number
             if (arSlaveAddress==null && (ptabByteReceivedFromSerialPort[0] != (byte)arTxBufferTCPIP[0] || ptabByteReceivedFromSerialPort[1] != (byte)arTxBufferTCPIP[1])) //verify that transaction number is the same for Tx and Rx
             {
               sLogEvent = "Modbus communication error: transaction number mismatch";
@@ -592,7 +604,7 @@ namespace ModbusLib
                       for (short nIxReq = 0; nIxReq < nQReq; nIxReq++)
                       { 
                         ushort nVal = 0;
-                        int nKey = Modbus.GetKeyForRecVal((ushort)nSlaveAddress, nAddr + nIxReq);
+                        int nKey = Modbus.GetKeyForRecVal((ushort)nSlaveAddress, Modbus.m_nOffsetAddress + nAddr + nIxReq);
                         if (mapVals.ContainsKey(nKey))
                           nVal = (ushort)mapVals[nKey];
                         listVals.Add(nVal);
@@ -642,10 +654,10 @@ namespace ModbusLib
                       ushort nAddr = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 2] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 3]);
                       Dictionary<int, int> mapWrite = new Dictionary<int, int>();
                       ushort nVal = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 4] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 5]);
-                      mapWrite.Add(Modbus.m_nOffsetAddress + nAddr, nVal);
+                      mapWrite.Add(Modbus.GetKeyForRecVal((ushort)nSlaveAddress, Modbus.m_nOffsetAddress + nAddr), nVal);
 
                       modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR);
-                      ptabEchoForEcho = EchoWriteReg((ushort)nSlaveAddress, (ushort)nFunctionRx, nTransactionR);
+                      ptabEchoForEcho = EchoWriteReg((ushort)nSlaveAddress, (ushort)nFunctionRx, nTransactionR, nAddr, nVal);
 
                     }
                     break;
@@ -699,7 +711,7 @@ namespace ModbusLib
                       try
                       {
                         nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, 7, 
-                          (short)(nNrBytes + 2), SocketFlags.None);
+                          (short)nNrBytes, SocketFlags.None);
                       }
                       catch (ArgumentNullException ae)
                       {
@@ -738,7 +750,7 @@ namespace ModbusLib
                       }
 
                       modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR); 
-                      ptabEchoForEcho = EchoWriteReg((ushort)nSlaveAddress, (ushort)nFunctionRx, nTransactionR);
+                      ptabEchoForEcho = EchoWriteReg((ushort)nSlaveAddress, (ushort)nFunctionRx, nTransactionR, nAddr, nQreq);
                       break;
                     }
                   default:
@@ -772,6 +784,8 @@ namespace ModbusLib
         catch (SocketException)
         {
         }
+        newsocket.Close(); //a master still connected in listen mode
+        socket.Close(); //also when Disconnect or Shutdown threw on a socket that was never connected
       }
     }
     /// <summary>
@@ -834,9 +848,9 @@ namespace ModbusLib
         if(buffer == null) continue;
 
         if(buffer.Length < 20 || buffer[4] != 0x80)
-          break;
+          continue;
         if(buffer[5] != 0x10)
-          return; // requested for another message format 
+          continue; // requested for another message format 
         string sDeviceType = "";
         string sCommunication = "";
         string sSerialNumber = "";

@@ -168,6 +168,17 @@ namespace WindowsFormsApplication1
 
 		private void button1_Click(object sender, EventArgs e)
 		{
+			// In static mode every field must parse before the first write, or none is written
+			short nParsed;
+			foreach (var textBox in new[] { textBoxIP1, textBoxIP2, textBoxIP3, textBoxIP4, textBoxMask1, textBoxMask2, textBoxMask3, textBoxMask4, textBoxGW1, textBoxGW2, textBoxGW3, textBoxGW4 })
+			{
+				if (!checkBox1.Checked && !short.TryParse(textBox.Text, out nParsed))
+				{
+					textBox.Focus();
+					return;
+				}
+			}
+
 			m_bEndWrite = false;
 			m_nQWriteDoneToWait = 0;
 
@@ -180,8 +191,8 @@ namespace WindowsFormsApplication1
 			// gateway octets, for 13 writes in all. DHCP mode makes only the single mode write.
 			if (!checkBox1.Checked)
 			{
-				// Each field must parse as a whole number from -32768 to 32767, or Convert.ToInt16
-				// throws.
+				// Each field has parsed above as a whole number from -32768 to 32767, so Convert.ToInt16
+				// does not throw.
 				m_modbus.WriteReg(1, 41501, Convert.ToInt16(textBoxIP1.Text));
 				m_nQWriteDoneToWait++;
 				m_modbus.WriteReg(1, 41502, Convert.ToInt16(textBoxIP2.Text));

@@ -276,7 +276,7 @@ namespace ModbusLib
 		protected byte LowByte(ushort nWord)
 		{
 			// Keeps bits 0-7: 0x1234 gives 0x34.
-			return (byte)(nWord & (byte)0xFF);
+			return (byte)(nWord & 0xFF);
 		}
 
 		// To High Byte from WORD

@@ -38,7 +38,7 @@ namespace ModbusLib
             infoForThreadTxRxRTU.modbusEventHandler = this.m_modbusEventHandler;
             infoForThreadTxRxRTU.arSlaveAddress = arSlaveAddress;
 
-            return base.Initialize((object)infoForThreadTxRxRTU);
+            return base.Initialize(infoForThreadTxRxRTU);
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace ModbusLib
             byte[] bufferToSend = new byte[8];
             Int16 nIndex = 0;
             bufferToSend[nIndex++] = (byte)nAddress;
-            bufferToSend[nIndex++] = (byte)6;
+            bufferToSend[nIndex++] = 6;
             bufferToSend[nIndex++] = HighByte(nConvertStart);
             bufferToSend[nIndex++] = LowByte(nConvertStart);
             bufferToSend[nIndex++] = HighByte((UInt16)nValue);
@@ -160,11 +160,11 @@ namespace ModbusLib
         {
             byte[] arReponse = new byte[5 + listRegVal.Count * 2];
 
-            Int16 nR = (Int16)0;
+            Int16 nR = 0;
             arReponse[nR++] = (byte)nAddress;
             arReponse[nR++] = (byte)nFunctionCode;
             byte resLen = (byte)(listRegVal.Count * 2);
-            arReponse[nR++] = (byte)resLen;
+            arReponse[nR++] = resLen;
 
             foreach (UInt16 nRegVal in listRegVal)
             {
@@ -188,7 +188,7 @@ namespace ModbusLib
         public override byte[] EchoWriteReg(UInt16 nAddress, UInt16 nTypeWriteFunction, Int16 nTransaction, UInt16 nReg = 0, UInt16 nValue = 0)
         {
             byte[] arReponse = new byte[8];
-            Int16 nR = (Int16)0;
+            Int16 nR = 0;
             arReponse[nR++] = (byte)nAddress;
             arReponse[nR++] = (byte)nTypeWriteFunction;
             arReponse[nR++] = HighByte(nReg);
@@ -213,7 +213,7 @@ namespace ModbusLib
         {
             UInt16 tmp;
             UInt16 short_c;
-            short_c = (UInt16)((UInt16)0xFF & c);
+            short_c = (UInt16)(0xFF & c);
 
             if (crc_tab16_init == 0)
             {
@@ -221,7 +221,7 @@ namespace ModbusLib
             }
 
             tmp = (UInt16)(crc ^ short_c);
-            crc = (UInt16)((UInt16)(crc >> 8) ^ crc_tab16[tmp & 0xFF]);
+            crc = (UInt16)((crc >> 8) ^ crc_tab16[tmp & 0xFF]);
 
             return crc;
         }
@@ -576,7 +576,7 @@ namespace ModbusLib
                                 {
                                     case 3:
                                         {
-                                            UInt16 nBytes = (byte)bufferRx[2];//Nb bytes
+                                            UInt16 nBytes = bufferRx[2];//Nb bytes
                                             int nStartAdress = bufferToSend[2] * 256 + bufferToSend[3];
                                             Dictionary<int, Int32> mapRegValReceive = new Dictionary<int, int>();
                                             for (Int16 i = 0; i < nBytes && 3 + i + 1 < nError - 2; i += 2)
@@ -592,7 +592,7 @@ namespace ModbusLib
 
                                     case 4:
                                         {
-                                            UInt16 nBytes = (byte)bufferRx[2];//Nb bytes
+                                            UInt16 nBytes = bufferRx[2];//Nb bytes
                                             int nStartAdress = bufferToSend[2] * 256 + bufferToSend[3];
                                             Dictionary<int, Int32> mapRegValReceive = new Dictionary<int, int>();
                                             for (Int16 i = 0; i < nBytes && 3 + i + 1 < nError - 2; i += 2)
@@ -634,7 +634,7 @@ namespace ModbusLib
                         Int16 nAddressSlave = -1;
                         foreach(UInt16 nAddress in arSlaveAddress)
                         {
-                            if(nAddress > 0 && nAddress == (UInt16)bufferRx[0])
+                            if(nAddress > 0 && nAddress == bufferRx[0])
                             {
                                 nAddressSlave = (Int16)nAddress;
                                 break;
@@ -676,8 +676,7 @@ namespace ModbusLib
                                         // COMPUTE REQUEST 
                                         //
                                         // compute MODBUS Input: echo input
-                                        Dictionary<int, Int32> mapRegVal = new Dictionary<int, int>();
-                                        mapRegVal = m_mapRegValRec;
+                                        Dictionary<int, Int32> mapRegVal = m_mapRegValRec;
                                         if (nFunctionCode == 4)
                                         {
                                             mapRegVal = m_mapInputValRec;
@@ -706,7 +705,7 @@ namespace ModbusLib
                             case 6: //< Modbus function 06 (preset single register)
                                 {
                                     // 3.1) READ MODBUS PARAMETER
-                                    int nConvertedStartReg = (UInt16)(bufferRx[2] * 256 + bufferRx[3]);
+                                    int nConvertedStartReg = bufferRx[2] * 256 + bufferRx[3];
                                     Dictionary<int, Int32> mapRegVal = new Dictionary<int, int>();
                                     UInt16 nRegVal = (UInt16)(bufferRx[4] * 256 + bufferRx[5]);
                                     UInt16 nCRCFinal = (UInt16)(bufferRx[7] * 256 + bufferRx[6]);
@@ -737,7 +736,7 @@ namespace ModbusLib
                             case 16: //< Modbus function 16 (preset multiple registers)
                                 {
                                     // 4.1) READ MODBUS PARAMETER
-                                    int nConvertedStartReg = (UInt16)(bufferRx[2] * 256 + bufferRx[3]);
+                                    int nConvertedStartReg = bufferRx[2] * 256 + bufferRx[3];
                                     Dictionary<int, Int32> mapRegValReceive = new Dictionary<int, int>();
                                     int nNumWordByteFollows = bufferRx[6];
 

@@ -60,7 +60,7 @@ namespace ModbusLib
       infoForThreadTxRx.arSlaveAddress = arSlaveAddress;
 
       //start the thread :  exchanges and events
-      Initialize((object)infoForThreadTxRx);
+      Initialize(infoForThreadTxRx);
 
       return 1; //everything went fine
     }
@@ -254,7 +254,7 @@ namespace ModbusLib
           //bind and listen on the given address
           try
           {
-            IPAddress ipAddress = new IPAddress(0);
+            IPAddress ipAddress;
             bool bIPok = IPAddress.TryParse(infoForThreadTxRx.sAddressHost, out ipAddress);
             IPEndPoint localEndPoint;
             if (bIPok)
@@ -468,7 +468,7 @@ namespace ModbusLib
           if (nAnswerQ >= 6) //6 is the minimum reception for ModbusTCPIP : 2 (transaction number) + 2 (protocol) +2 (length)
           {
             short nTransactionR = (short)(ptabByteReceivedFromSerialPort[0]*256 + ptabByteReceivedFromSerialPort[1]); //Most Significant Bit of transaction number
-            if (arSlaveAddress==null && (ptabByteReceivedFromSerialPort[0] != (byte)arTxBufferTCPIP[0] || ptabByteReceivedFromSerialPort[1] != (byte)arTxBufferTCPIP[1])) //verify that transaction number is the same for Tx and Rx
+            if (arSlaveAddress==null && (ptabByteReceivedFromSerialPort[0] != arTxBufferTCPIP[0] || ptabByteReceivedFromSerialPort[1] != arTxBufferTCPIP[1])) //verify that transaction number is the same for Tx and Rx
             {
               sLogEvent = "Modbus communication error: transaction number mismatch";
               nAnswerQ = (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS; //used for not updating com statistics informations
@@ -562,7 +562,7 @@ namespace ModbusLib
                       try
                       {
                         nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, nAnswerQ,
-                            (short)(ptabByteReceivedFromSerialPort.Length - nAnswerQ), SocketFlags.None);
+                            ptabByteReceivedFromSerialPort.Length - nAnswerQ, SocketFlags.None);
                       }
                       catch (ArgumentNullException ae)
                       {
@@ -596,8 +596,7 @@ namespace ModbusLib
                       ushort nQReq = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 4] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 5]);
                       if (nQReq > 125) //Modbus allows at most 125 registers in one read answer
                         break;
-                      Dictionary<int, int> mapVals = new Dictionary<int, int>();
-                      mapVals = Modbus.m_mapRegValRec;
+                      Dictionary<int, int> mapVals = Modbus.m_mapRegValRec;
                       if (nFunctionRx == 4)
                         mapVals = Modbus.m_mapInputValRec;
                       List<ushort> listVals = new List<ushort>();
@@ -621,7 +620,7 @@ namespace ModbusLib
                       try
                       {
                         nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, nAnswerQ,
-                            (short)(ptabByteReceivedFromSerialPort.Length - nAnswerQ), SocketFlags.None);
+                            ptabByteReceivedFromSerialPort.Length - nAnswerQ, SocketFlags.None);
                       }
                        catch (ArgumentNullException ae)
                       {
@@ -711,7 +710,7 @@ namespace ModbusLib
                       try
                       {
                         nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, 7, 
-                          (short)nNrBytes, SocketFlags.None);
+                          nNrBytes, SocketFlags.None);
                       }
                       catch (ArgumentNullException ae)
                       {
@@ -800,7 +799,7 @@ namespace ModbusLib
       if (bStartOrStop)
       {
         m_threadDiscoverThread = new Thread(new ParameterizedThreadStart(DiscoverThread));
-        m_threadDiscoverThread.Start((object)m_modbusEventHandler);
+        m_threadDiscoverThread.Start(m_modbusEventHandler);
       }
     }
 

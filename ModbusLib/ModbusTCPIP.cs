@@ -72,7 +72,7 @@ namespace ModbusLib
       if (nCanSend <= 0)
         return nCanSend;
 
-      int nReg = nStartReg - Modbus.m_nOffsetAddress; //remove offset address because is not waited on serial port
+      int nReg = nStartReg - Modbus.m_nOffsetAddress; //remove offset address because is not waited in the frame
 
       //MBAP Header + PDU without CRC (headder 6 bytes + PDU 6 bytes = 12)
       byte[] arTxBufferTCPIP = new byte[12];
@@ -109,7 +109,7 @@ namespace ModbusLib
       if (nCanSend <= 0)
         return nCanSend;
 
-      int nModbusReg = nReg - Modbus.m_nOffsetAddress; //remove offset address because is not waited on serial port
+      int nModbusReg = nReg - Modbus.m_nOffsetAddress; //remove offset address because is not waited in the frame
 
       //MBAP Header + PDU without CRC (headder 6 bytes + PDU 6 bytes = 12)
       byte[] arTxBufferTCPIP = new byte[12];
@@ -209,7 +209,7 @@ namespace ModbusLib
         socket.SendTimeout = 5000; //ms  send timeout
 
         string sLogEvent = "";
-        int nAnswerQ = -2; //return of data received from serial port)
+        int nAnswerQ = -2; //return of data received from the socket
         if (arSlaveAddress == null)
         {
           //create connection to host
@@ -290,11 +290,11 @@ namespace ModbusLib
         {
           //temporary internal variable
           byte[] arTxBufferTCPIP = null; //The io Tx temporary Buffer
-          Byte[] ptabByteReceivedFromSerialPort = null; //The Rx temporary Buffer
+          Byte[] arRxBufferTCPIP = null; //The Rx temporary Buffer
           short nBuffLength = 0; //the length of the buffer to manage
           
           //we initialize before anything useful received AND thread running and socket open)
-          nAnswerQ = -2; //return of data received from serial port)
+          nAnswerQ = -2; //return of data received from the socket
           sLogEvent = "";
 
           //If we are in listen mode, we reception the data first
@@ -388,7 +388,7 @@ namespace ModbusLib
             }
           }
           //receive the answer
-          ptabByteReceivedFromSerialPort = (arSlaveAddress == null) ? new Byte[nBuffLength] : new Byte[512]; //the maximum size of the answer
+          arRxBufferTCPIP = (arSlaveAddress == null) ? new Byte[nBuffLength] : new Byte[512]; //the maximum size of the answer
 
           //try to emmit the string (wait that Modbus device is closed)
           nAnswerQ = -2; //reset the value of reception for the next reception
@@ -420,7 +420,7 @@ namespace ModbusLib
             int nOffsetReceived = 0;
             do
             {
-              nByteHasBeenRead = newsocket.Receive(ptabByteReceivedFromSerialPort, nOffsetReceived, nBuffLength - nOffsetReceived, SocketFlags.None); //try to read the serial port for reception of the string
+              nByteHasBeenRead = newsocket.Receive(arRxBufferTCPIP, nOffsetReceived, nBuffLength - nOffsetReceived, SocketFlags.None); //try to read the socket for reception of the string
               if (nByteHasBeenRead <= 0)
               {
                 if (nAnswerQ < 0) //if error
@@ -467,26 +467,26 @@ namespace ModbusLib
           //we have received a response to our request
           if (nAnswerQ >= 6) //6 is the minimum reception for ModbusTCPIP : 2 (transaction number) + 2 (protocol) +2 (length)
           {
-            short nTransactionR = (short)(ptabByteReceivedFromSerialPort[0]*256 + ptabByteReceivedFromSerialPort[1]); //Most Significant Bit of transaction number
-            if (arSlaveAddress==null && (ptabByteReceivedFromSerialPort[0] != arTxBufferTCPIP[0] || ptabByteReceivedFromSerialPort[1] != arTxBufferTCPIP[1])) //verify that transaction number is the same for Tx and Rx
+            short nTransactionR = (short)(arRxBufferTCPIP[0]*256 + arRxBufferTCPIP[1]); //Most Significant Bit of transaction number
+            if (arSlaveAddress==null && (arRxBufferTCPIP[0] != arTxBufferTCPIP[0] || arRxBufferTCPIP[1] != arTxBufferTCPIP[1])) //verify that transaction number is the same for Tx and Rx
             {
               sLogEvent = "Modbus communication error: transaction number mismatch";
               nAnswerQ = (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS; //used for not updating com statistics informations
             }
-            if (nAnswerQ != (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS && (ptabByteReceivedFromSerialPort[2] != 0 || ptabByteReceivedFromSerialPort[3] != 0)) //verify that protocol is zero for Modbus
+            if (nAnswerQ != (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS && (arRxBufferTCPIP[2] != 0 || arRxBufferTCPIP[3] != 0)) //verify that protocol is zero for Modbus
             {
               sLogEvent = "Modbus communication error: bad protocol identifier";
               nAnswerQ = (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS; //used for not updating com statistics informations
             }
             if (nAnswerQ >= 0) //if first verification done
             {
-              short nLength = (short)(ptabByteReceivedFromSerialPort[4] * 256 + ptabByteReceivedFromSerialPort[5]); //most significant bit for length
+              short nLength = (short)(arRxBufferTCPIP[4] * 256 + arRxBufferTCPIP[5]); //most significant bit for length
               if(arSlaveAddress==null)
               {
                 int nSlaveAddressTx = arTxBufferTCPIP[INDEX_DEVICE_ADDRESS];
-                int nSlaveAddressRx = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS];                
+                int nSlaveAddressRx = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS];                
                 int nFunctionTx = arTxBufferTCPIP[INDEX_DEVICE_ADDRESS + 1];
-                int nFunctionRx = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 1];
+                int nFunctionRx = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 1];
                 //-------------------------- Modbus TCPIP ANSWER  -------------------------
                 if (nAnswerQ != (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS && nSlaveAddressTx == nSlaveAddressRx && nFunctionTx == nFunctionRx)
                 {
@@ -495,14 +495,14 @@ namespace ModbusLib
                     case 3: //read holding register
                       {
                         //we test the number of reg return : take into account that Rx is more than Tx
-                        int nNbrByteReceived = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 2];
+                        int nNbrByteReceived = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 2];
                         int nAddrReceived = arTxBufferTCPIP[INDEX_DEVICE_ADDRESS + 2]*256+arTxBufferTCPIP[INDEX_DEVICE_ADDRESS + 3];
 
                         Dictionary<int, int> mapRecVal = new Dictionary<int, int>();
 
-                        for (short nLFrame = 0; nLFrame < nNbrByteReceived && nLFrame + INDEX_DEVICE_ADDRESS + 4 < (ptabByteReceivedFromSerialPort.Length); nLFrame += 2) //fill tabEreg with received values
+                        for (short nLFrame = 0; nLFrame < nNbrByteReceived && nLFrame + INDEX_DEVICE_ADDRESS + 4 < (arRxBufferTCPIP.Length); nLFrame += 2) //fill tabEreg with received values
                         {
-                          int nValReceived = (ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 3 + nLFrame] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 3 + nLFrame + 1]);
+                          int nValReceived = (arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 3 + nLFrame] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 3 + nLFrame + 1]);
                           int nKey = Modbus.GetKeyForRecVal(arTxBufferTCPIP[INDEX_DEVICE_ADDRESS + 0], Modbus.m_nOffsetAddress + nAddrReceived + nLFrame / 2);
                           mapRecVal.Add(nKey, nValReceived);
                         }
@@ -519,7 +519,7 @@ namespace ModbusLib
                 else if (nAnswerQ != (short)Modbus.COM_EXCEPTION.EXCEPTION_MODBUS && (nFunctionTx + 128) == nFunctionRx) //127 is the smallest writtable value for function byte (to response exception, the MSB is set to 1)
                 {
                   nAnswerQ = -4; //exception answer from Modbus device
-                  sLogEvent = "Modbus communication error: " + GetExceptionCode(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 2]);
+                  sLogEvent = "Modbus communication error: " + GetExceptionCode(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 2]);
                 }
                 else
                 {
@@ -527,9 +527,9 @@ namespace ModbusLib
                   sLogEvent = "Modbus communication error: " + "Unexcpected reception";
                 }
                 string sRXLine = "RX: ";
-                for (short nL = 0; nL < ptabByteReceivedFromSerialPort.Length; nL++)
+                for (short nL = 0; nL < arRxBufferTCPIP.Length; nL++)
                 {
-                  string sChar = String.Format("{0:X}", ptabByteReceivedFromSerialPort[nL]); //convert each byte of the Rx buffer into the Rx Line
+                  string sChar = String.Format("{0:X}", arRxBufferTCPIP[nL]); //convert each byte of the Rx buffer into the Rx Line
                   sRXLine = sRXLine + sChar + " ";
                 }
                 modbusEventHandler.ComLogEvent(DateTime.Now.ToLongTimeString() + sRXLine + "\n"); //inform for log
@@ -540,7 +540,7 @@ namespace ModbusLib
                 short nSlaveAddress = -1;
                 foreach(ushort adr in arSlaveAddress)
                 {
-                  if (adr > 0 && adr == ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS])
+                  if (adr > 0 && adr == arRxBufferTCPIP[INDEX_DEVICE_ADDRESS])
                   {
                     nSlaveAddress = (short)adr;
                     break;
@@ -549,8 +549,8 @@ namespace ModbusLib
                 if(nSlaveAddress < 0)
                   continue; // seek another slaveaddress
 
-                byte nSlaveAddressRx = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 0];
-                int nFunctionRx = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 1];
+                byte nSlaveAddressRx = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 0];
+                int nFunctionRx = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 1];
                 
                 //-------------------------- Modbus  ANSWER  -------------------------
                 switch (nFunctionRx)
@@ -561,8 +561,8 @@ namespace ModbusLib
                       // read rest of buffer data
                       try
                       {
-                        nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, nAnswerQ,
-                            ptabByteReceivedFromSerialPort.Length - nAnswerQ, SocketFlags.None);
+                        nAnswerQ = newsocket.Receive(arRxBufferTCPIP, nAnswerQ,
+                            arRxBufferTCPIP.Length - nAnswerQ, SocketFlags.None);
                       }
                       catch (ArgumentNullException ae)
                       {
@@ -592,8 +592,8 @@ namespace ModbusLib
                       if(nAnswerQ < 0)
                         break;
 
-                      ushort nAddr = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 2] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 3]);
-                      ushort nQReq = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 4] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 5]);
+                      ushort nAddr = (ushort)(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 2] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 3]);
+                      ushort nQReq = (ushort)(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 4] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 5]);
                       if (nQReq > 125) //Modbus allows at most 125 registers in one read answer
                         break;
                       Dictionary<int, int> mapVals = Modbus.m_mapRegValRec;
@@ -619,8 +619,8 @@ namespace ModbusLib
                     {
                       try
                       {
-                        nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, nAnswerQ,
-                            ptabByteReceivedFromSerialPort.Length - nAnswerQ, SocketFlags.None);
+                        nAnswerQ = newsocket.Receive(arRxBufferTCPIP, nAnswerQ,
+                            arRxBufferTCPIP.Length - nAnswerQ, SocketFlags.None);
                       }
                        catch (ArgumentNullException ae)
                       {
@@ -650,9 +650,9 @@ namespace ModbusLib
                       if(nAnswerQ < 0)
                         break;
 
-                      ushort nAddr = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 2] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 3]);
+                      ushort nAddr = (ushort)(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 2] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 3]);
                       Dictionary<int, int> mapWrite = new Dictionary<int, int>();
-                      ushort nVal = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 4] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 5]);
+                      ushort nVal = (ushort)(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 4] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 5]);
                       mapWrite.Add(Modbus.GetKeyForRecVal((ushort)nSlaveAddress, Modbus.m_nOffsetAddress + nAddr), nVal);
 
                       modbusEventHandler.ComDataRxEvent(mapWrite, (short)nFunctionRx, nSlaveAddress, nTransactionR);
@@ -664,7 +664,7 @@ namespace ModbusLib
                     {
                       try
                       {
-                        nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, nAnswerQ,
+                        nAnswerQ = newsocket.Receive(arRxBufferTCPIP, nAnswerQ,
                             5, SocketFlags.None); //start, quantity and byte count
                       }
                       catch (ArgumentNullException ae)
@@ -695,21 +695,21 @@ namespace ModbusLib
                       if(nAnswerQ < 0)
                         break;
 
-                      ushort nAddr = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 2] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 3]);
+                      ushort nAddr = (ushort)(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 2] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 3]);
                       Dictionary<int, int> mapWrite = new Dictionary<int, int>();
-                      ushort nQreq = (ushort)(ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 4] * 256 + ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 5]);
-                      short nNrBytes = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + 6];
+                      ushort nQreq = (ushort)(arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 4] * 256 + arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 5]);
+                      short nNrBytes = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + 6];
                       byte[] bufCpy = new byte[7 + nNrBytes +2];
                       
                       // copy data to new buffer
                       for (short nL = 0; nL <=6; nL++)
-                        bufCpy[nL] = ptabByteReceivedFromSerialPort[INDEX_DEVICE_ADDRESS + nL];
-                      ptabByteReceivedFromSerialPort = bufCpy;
+                        bufCpy[nL] = arRxBufferTCPIP[INDEX_DEVICE_ADDRESS + nL];
+                      arRxBufferTCPIP = bufCpy;
                        
                       // read rest of buffer data
                       try
                       {
-                        nAnswerQ = newsocket.Receive(ptabByteReceivedFromSerialPort, 7, 
+                        nAnswerQ = newsocket.Receive(arRxBufferTCPIP, 7, 
                           nNrBytes, SocketFlags.None);
                       }
                       catch (ArgumentNullException ae)
@@ -743,7 +743,7 @@ namespace ModbusLib
                       // store data and produce event
                       for (short nL = 0; nL <nNrBytes; nL += 2)
                       {
-                        ushort nVal = (ushort)(ptabByteReceivedFromSerialPort[7 + nL] * 256 + ptabByteReceivedFromSerialPort[7 + nL + 1]);
+                        ushort nVal = (ushort)(arRxBufferTCPIP[7 + nL] * 256 + arRxBufferTCPIP[7 + nL + 1]);
                         int nKey = Modbus.GetKeyForRecVal((ushort)nSlaveAddress, Modbus.m_nOffsetAddress + nAddr + nL / 2);
                         mapWrite.Add(nKey, nVal);
                       }
